@@ -30,6 +30,7 @@ public class KNmRelccTests
         object datos;
         string error;
         Assert.Equal(0, relcc.ProgramLogin(new object[] { "ana", "secreto" }, out datos, out error));
+        Assert.Equal(new object[] { "ana" }, datos);
         return relcc;
     }
 
@@ -50,12 +51,9 @@ public class KNmRelccTests
     [Fact]
     public void Login()
     {
-        var relcc = new KNmRelcc();
-        relcc.Set_Appserver("localhost", puerto.ToString());
+        var relcc = Conectar();
         object datos;
         string error;
-        Assert.Equal(0, relcc.ProgramLogin(new object[] { "ana", "secreto" }, out datos, out error));
-        Assert.Equal(new object[] { "ana" }, datos);
         Assert.Equal(1, relcc.ProgramLogin(new object[] { "ana", "" }, out datos, out error));
         Assert.Equal("Usuario o clave vacíos", error);
     }
