@@ -47,7 +47,7 @@ public class KNmRelccWCF : IKNmRelccWCF
         if (usuario == null) throw new FaultException("Sesión no iniciada");
     }
 
-    // Los valores no vacíos de Params, que se enlazan en orden a los '?' del comando.
+    // Los valores no vacíos de Params, que se enlazan en orden a los '?' del comando y quedan como params del provider.
     object[] Valores(string provider, object p)
     {
         var valores = (p as object[] ?? new[] { p }).Where(v => v != null && !(v is DBNull) && !"".Equals(v)).ToArray();
