@@ -85,13 +85,11 @@ namespace KNmRelccBD
                 if (lret == null) { return DBNull.Value; }
                 return lret;
             }
-            catch (TimeoutException)
+            catch (TimeoutException texp)
             {
                 InicializaServer();
 
-                Object lret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (lret == null) { return DBNull.Value; }
-                return lret;
+                throw new COMException(texp.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -523,14 +521,11 @@ namespace KNmRelccBD
                 return lint;
             }
 
-            catch (TimeoutException)
+            catch (TimeoutException texp)
             {
                 InicializaServer();
 
-                objSendData = (object[])pDataIN;
-                lint = com.EjecutarSQL(objSendData, out objReceivedData, out pStError);
-                pDataOUT = objReceivedData;
-                return lint;
+                throw new COMException(texp.GetType().FullName + "  " + Message);
             }
 
             catch (Exception e)

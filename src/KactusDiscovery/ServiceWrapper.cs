@@ -9,7 +9,7 @@ namespace KactusDiscovery
 
         public ServiceWrapper(string valueA, string valueB)
         {
-            Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
+            Channel = new ChannelFactory<T>(new NetTcpBinding(),
                 new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name)).CreateChannel();
         }
     }

@@ -6,6 +6,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Threading;
 using Mono.Data.Sqlite;
 using KNmRelccBD.ServiceReference;
@@ -29,7 +30,9 @@ public class KNmRelccWCF : IKNmRelccWCF
     public static ServiceHost Iniciar(int puerto)
     {
         var host = new ServiceHost(typeof(KNmRelccWCF));
-        host.AddServiceEndpoint(typeof(IKNmRelccWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + puerto + "/IKNmRelccWCF");
+        host.AddServiceEndpoint(typeof(IKNmRelccWCF), new NetTcpBinding(), "net.tcp://localhost:" + puerto + "/IKNmRelccWCF");
+        // Mono admite por omisión solo 10 sesiones a la vez; .NET Framework, 100 por procesador.
+        host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 100 * Environment.ProcessorCount });
         host.Open();
         return host;
     }

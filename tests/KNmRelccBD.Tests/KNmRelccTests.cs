@@ -3,8 +3,11 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using KNmRelccBD;
 using Xunit;
 
@@ -46,6 +49,15 @@ public class KNmRelccTests
     {
         object owner = null;
         return (string)relcc.AS_GetRecords(provider, count, out recs, 0, sql, ref parametros, ref owner);
+    }
+
+    // Una consulta que tarda unos segundos en el servidor, y un canal que deja de esperar a los 500 ms.
+    const string Lenta = "select count(*) from (with recursive c(x) as (select 1 union all select x + 1 from c where x < 6000000) select x from c)";
+
+    static void Acortar(KNmRelcc relcc)
+    {
+        var canal = (IContextChannel)typeof(KNmRelcc).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(relcc);
+        canal.OperationTimeout = TimeSpan.FromMilliseconds(500);
     }
 
     [Fact]
@@ -103,6 +115,14 @@ public class KNmRelccTests
         object p = "DOS";
         relcc.AS_Execute("w", "update w set nombre = ? where id = 2", ref p, ref owner);
         Assert.Contains("DOS", Leer(relcc, "w", -1, DBNull.Value, out recs));
+        ds.RejectChanges();
+        tabla.Rows.Add("3", "tres");
+        var otra = Conectar();
+        var lenta = Task.Factory.StartNew(() => Sql(otra, Lenta), TaskCreationOptions.LongRunning);
+        Thread.Sleep(500);
+        Acortar(relcc);
+        Assert.Throws<COMException>(() => relcc.AS_ApplyUpdates("w", Delta(ds), 0, out errores, ref owner));
+        lenta.Wait();
     }
 
     static string Delta(DataSet ds)
@@ -162,6 +182,10 @@ public class KNmRelccTests
         string error;
         Assert.Equal(1, relcc.EjecutarSQL(new object[] { "selec 1" }, out datos, out error));
         Assert.Contains("syntax error", error);
+        Sql(relcc, "create table unica(x)");
+        Acortar(relcc);
+        Assert.Throws<COMException>(() => Sql(relcc, "insert into unica values (1); " + Lenta));
+        Assert.Equal(new object[] { 1L }, Sql(relcc, "select count(*) from unica"));
     }
 
     static void Reiniciar()
@@ -180,6 +204,8 @@ public class KNmRelccTests
         Leer(relcc, "rec", -1, DBNull.Value, out recs);
         Assert.Equal(0, recs);
         Reiniciar();
+        // El WCF de Mono da TimeoutException por la conexión caída: no se reenvía, pero queda reconectado.
+        Assert.Throws<COMException>(() => Sql(relcc, "select 1"));
         Assert.Equal(new object[] { 1L }, Sql(relcc, "select 1"));
         object datos;
         string error;
