@@ -13,7 +13,7 @@ namespace KNmRelccBD
     {
         #region "Comun"
 
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStPuerto);
 
         int ProgramLogin(Object p_data_in, out Object p_data_out, out string p_txtError);
 
@@ -52,12 +52,12 @@ namespace KNmRelccBD
         private Object g_data_in;
         private Object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             //LOGIN
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             { throw new COMException(g_Txterror); }
@@ -280,12 +280,12 @@ namespace KNmRelccBD
             }
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
 
-            com = new ServiceWrapper<IKNmRelccWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKNmRelccWCF>(pStServidor, pStPuerto).Channel;
         }
 
         public int ProgramLogin(Object p_data_in, out Object p_data_out, out string p_txtError)
