@@ -446,8 +446,7 @@ namespace KNmRelccBD
             try
             {
                 object[] objSendData = (object[])pDataIN;
-                int lint = com.GenerarRMT(objSendData);
-                return lint;
+                return com.GenerarRMT(objSendData);
             }
             catch (System.ServiceModel.FaultException fault)
             {
